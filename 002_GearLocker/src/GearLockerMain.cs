@@ -575,7 +575,9 @@ namespace GearLocker
 
         public void OutputCSV()
         {
-
+            CSVExport CSVE = new CSVExport(ProtoBuf.Serializer.DeepClone<GlobalTracking>(sMasterSettings.GlobalTracking));
+            CSVE.BuildFolder();
+            CSVE.BuildServerFolders();
         }
 
         public void OutputGeneralSettings()

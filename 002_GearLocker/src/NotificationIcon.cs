@@ -93,14 +93,18 @@ namespace GearLocker {
         }
 
 		private MenuItem[] InitializeMenu() {
-		    // Only these handlers are reachable from the menu; the other Export handlers are not
-		    // wired to any item here.
+		    // Every handler below is reachable from the menu.
 		    MenuItem[] menuItems = new MenuItem[]
 		                               {
 		                                   new MenuItem("About", menuAboutClick),
 		                                   new MenuItem("Export Settings and Inventory File", ExportSettings),
 		                                   new MenuItem("Import Settings and Inventory File", ImportSettings),
 		                                   new MenuItem("Export to Mag-SuitBuilder Format", ExportMagTools),
+		                                   new MenuItem("Export Inventory to XML", ExportInventory),
+		                                   new MenuItem("Export Inventory to CSV Folders", ExportCSV),
+		                                   new MenuItem("Export Character Settings to XML", ExportCharacter),
+		                                   new MenuItem("Export Search Lists to XML", ExportSearch),
+		                                   new MenuItem("Export General Settings to XML", ExportGeneral),
 		                                   new MenuItem("Exit", menuExitClick),
 		                               };
 			return menuItems;
