@@ -307,38 +307,6 @@ namespace GearLocker
 
 
 
-            // This block runs after the load above, whatever its outcome: when a backup file
-            // exists, sMasterSettings is loaded again from Settings.pbak and replaces whatever the
-            // main file gave; otherwise a new default set is built and saved.
-            if (File.Exists(BackupMasterSettingsFile))
-            {
-               
-                using (FileStream stream = File.OpenRead(BackupMasterSettingsFile))
-                {
-                    ProtoBuf.Serializer.PrepareSerializer<MasterSettings>();
-                    sMasterSettings = ProtoBuf.Serializer.Deserialize <MasterSettings>(stream);
-                }
-
-                if (sMasterSettings.Profiles.ProfileTracking.Count == 0)
-                {
-                    sMasterSettings.Profiles.ProfileTracking.Add(sMasterSettings.SearchListHolder);
-                    OperationsLog("Added search list holder to profiles at index 0");
-                }
-            }
-            else
-            {
-                sMasterSettings = new MasterSettings();
-                FillMasterSettingsFile();
-
-                if (sMasterSettings.Profiles.ProfileTracking.Count == 0)
-                {
-                    sMasterSettings.Profiles.ProfileTracking.Add(sMasterSettings.SearchListHolder);
-                    OperationsLog("Added search list holder to profiles at index 0");
-                }
-
-                SaveMasterSettingsFile();
-            }
-            
             try
             {
                 // This serialization only measures the size for the log; the bytes are discarded.
