@@ -1,6 +1,9 @@
+using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.Serialization;
 using System.Xml;
 using AetherEnums;
 using AetherFilter;
@@ -31,6 +34,11 @@ namespace GearLocker.Tests
             Assert.Contains("Created New Settings File.", log);
             Assert.Contains("LockerHost Opened.", log);
             Assert.NotEmpty(Locker.SavedSettings().Profiles.ProfileTracking);
+
+            // The start's assembly resolver leaves a name it has no place for to the runtime.
+            MethodInfo resolve = typeof(NotificationIcon).GetMethod("MyResolveEventHandler", BindingFlags.NonPublic | BindingFlags.Instance);
+            object icon = FormatterServices.GetUninitializedObject(typeof(NotificationIcon));
+            Assert.Null(resolve.Invoke(icon, new object[] { null, new ResolveEventArgs("GearLocker.XmlSerializers, Version=1.0.0.0, Culture=neutral, PublicKeyToken=null") }));
         }
 
         [Fact]

@@ -79,7 +79,7 @@ namespace GearLocker {
             }
 
             // For any other referenced assembly the path is a fixed folder; an unreferenced name
-            // leaves the path empty.
+            // leaves the path empty and gets null, so the runtime reports the name as not found.
             foreach (AssemblyName asmbly in arrAssemblies)
             {
                 if (asmbly.FullName.Substring(0, asmbly.FullName.IndexOf(",")) == args.Name.Substring(0, args.Name.IndexOf(",")))
@@ -87,6 +87,11 @@ namespace GearLocker {
                     strTempAssmbPath = @"C:\Myassemblies\" + args.Name.Substring(0, args.Name.IndexOf(",")) + ".dll";
                     break;
                 }
+            }
+
+            if (strTempAssmbPath == string.Empty)
+            {
+                return null;
             }
 
             return System.Reflection.Assembly.LoadFrom(strTempAssmbPath);
