@@ -128,11 +128,15 @@ namespace GearLocker.Tests
         public void ExitClosesTheHostAndSavesTheSettings()
         {
             GearLockerMain.sMasterSettings.CharacterSettingsHash.Add(new CharacterSettings("Exit_Bob"));
+            locker.Service.StoreCharacterSettings(Locker.Bytes(new CharacterSettings("Exit_Ann")));
 
             locker.Main.ExecuteOnClose();
 
-            Assert.EndsWith("LockerHost Closed.", Locker.Log().TrimEnd());
+            string log = Locker.Log();
+            Assert.EndsWith("Saved Settings.", log.TrimEnd());
+            Assert.InRange(log.LastIndexOf("LockerHost Closed."), 0, log.LastIndexOf("Updated character settings for Exit_Ann"));
             Assert.Contains(Locker.SavedSettings().CharacterSettingsHash, x => x.CharacterKey == "Exit_Bob");
+            Assert.Contains(Locker.SavedSettings().CharacterSettingsHash, x => x.CharacterKey == "Exit_Ann");
         }
     }
 }

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using AetherEnums;
 using GearData;
 using Xunit;
@@ -94,6 +95,15 @@ namespace GearLocker.Tests
             Assert.Equal(302, Saved("InvSrv").CharacterInventoryHash.Single().InventoryItems.Single().Id);
             Assert.Equal(new[] { 302 }, locker.Found(new InventoryRequest("InvSrv", "Bob", 1)));
             Assert.Empty(locker.Found(new InventoryRequest("InvSrv", "Iron Sword", 0)));
+
+            // An upload for a server no request has added yet is merged with the rest of its batch.
+            service.StoreCharacterInventory(Locker.Bytes(Locker.Character("LateSrv", "Ann", Locker.Item(303, "Iron Sword", AObjectClass.MeleeWeapon, "Ann"))));
+            bob.InventoryItems.Add(Locker.Item(304, "Iron Sword", AObjectClass.MeleeWeapon, "Bob"));
+            service.StoreCharacterInventory(Locker.Bytes(bob));
+
+            locker.Merge();
+            Assert.Equal(303, Saved("LateSrv").CharacterInventoryHash.Single().InventoryItems.Single().Id);
+            Assert.Equal(new[] { 302, 304 }, Saved("InvSrv").CharacterInventoryHash.Single().InventoryItems.Select(x => x.Id).OrderBy(x => x));
             Assert.Equal(errors, Locker.Errors());
         }
 
@@ -155,6 +165,30 @@ namespace GearLocker.Tests
             string errors = Locker.Errors();
             Assert.Empty(service.RequestCharacterStats("NoSuchSrv"));
             Assert.NotEqual(errors, Locker.Errors());
+        }
+
+        [Fact]
+        public void StoresFromSeveralClientsWhileTheTimerMergesAreAllSaved()
+        {
+            service.RequestCharacterInventory("BusySrv", "BusySrv_Bob");
+            string errors = Locker.Errors();
+            Thread[] clients = Enumerable.Range(0, 4).Select(client => new Thread(() =>
+            {
+                for (int i = 0; i < 200; i++)
+                {
+                    CharacterStatsTracking stats = new CharacterStatsTracking { ServerKey = "BusySrv", CharacterKey = "BusySrv_" + client + "_" + i };
+                    stats.CharacterStats.Name = "Bob";
+                    service.StoreCharacterStats(Locker.Bytes(stats));
+                }
+            })).ToArray();
+
+            locker.Main.ThreadTimer.Change(0, 5);
+            foreach (Thread client in clients) client.Start();
+            foreach (Thread client in clients) client.Join();
+
+            locker.Merge();
+            Assert.Equal(800, Saved("BusySrv").CharacterTrackingHash.Count);
+            Assert.Equal(errors, Locker.Errors());
         }
 
         [Fact]

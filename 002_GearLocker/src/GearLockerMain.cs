@@ -122,15 +122,18 @@ namespace GearLocker
                     // An import replaces all settings, inventories and stats at once; it is saved,
                     // then the staged copies and the search index are rebuilt so clients and
                     // searches see the imported data.
-                    sMasterSettings = ProtoBuf.Serializer.Deserialize<MasterSettings>(stream);
-                    OperationsLog("Imported settings file from transfer file.");
-                    SaveMasterSettingsFile();
+                    lock (SettingsLock)
+                    {
+                        sMasterSettings = ProtoBuf.Serializer.Deserialize<MasterSettings>(stream);
+                        OperationsLog("Imported settings file from transfer file.");
+                        SaveMasterSettingsFile();
                     
-                    tGeneralSettings = ProtoBuf.Serializer.DeepClone<GenSettings>(sMasterSettings.GeneralSettings);
-                    tProfileTracking = ProtoBuf.Serializer.DeepClone<ProfileTrackingList>(sMasterSettings.Profiles);
+                        tGeneralSettings = ProtoBuf.Serializer.DeepClone<GenSettings>(sMasterSettings.GeneralSettings);
+                        tProfileTracking = ProtoBuf.Serializer.DeepClone<ProfileTrackingList>(sMasterSettings.Profiles);
                     
 
-                    InventoryAccess.Stage();
+                        InventoryAccess.Stage();
+                    }
                 }
                 else
                 {
@@ -406,8 +409,10 @@ namespace GearLocker
             // The pipe is closed before the final save so no further client writes arrive while
             // the file is written.
             ClosePipes();
-            // Only sMasterSettings is saved here; changes still in the staging buffers or
-            // tGeneralSettings are written only if the timer merged them before shutdown.
+            // The timer is stopped and what clients staged since its last tick is merged now, so
+            // the final save holds it.
+            ThreadTimer.Change(Timeout.Infinite, Timeout.Infinite);
+            CheckForQueuedSaves(null);
             SaveMasterSettingsFile();
         }
 
@@ -417,106 +422,123 @@ namespace GearLocker
             {
                 // Client calls only fill the staging buffers and set this flag; the 10-second
                 // timer merges them into sMasterSettings here, so nothing reaches disk until a
-                // tick runs.
-                if (savesettings)
+                // tick, or the exit, runs.
+                lock (SettingsLock)
                 {
-                    // Deep clones keep later client writes to the staged objects from changing the
-                    // master copy between merges.
-                    sMasterSettings.Profiles = ProtoBuf.Serializer.DeepClone<ProfileTrackingList>(tProfileTracking);
-                    sMasterSettings.GeneralSettings = ProtoBuf.Serializer.DeepClone<GenSettings>(tGeneralSettings);
-
-                    // Each buffer is swapped for a new empty set before it is read, so a client
-                    // store that lands during the merge goes into the new set for the next tick
-                    // and is not cleared with this batch.
-                    HashSet<ServerStorageTracking> tStorageList = StorageBuffer;
-                    StorageBuffer = new HashSet<ServerStorageTracking>();
-
-                    HashSet<CharacterInventoryTracking> tCharInvList = InventoryBuffer;
-                    InventoryBuffer = new HashSet<CharacterInventoryTracking>();
-
-                    HashSet<CharacterSettings> tCharSettingsHash = tCharacterSettingsHash;
-                    tCharacterSettingsHash = new HashSet<CharacterSettings>();
-
-                    HashSet<CharacterStatsTracking> tStatList = tCharStatsList;
-                    tCharStatsList = new HashSet<CharacterStatsTracking>();
-
-                    foreach(ServerStorageTracking sto in tStorageList.ToList())
+                    if (savesettings)
                     {
-                        // Find returns null when no ServerTracking has this ServerKey, and the
-                        // next line then throws; the catch below logs it and skips the save, and
-                        // the flag stays true.
-                        ServerTracking ST = sMasterSettings.GlobalTracking.ServerTrackingList.Find(x => x.ServerKey == sto.ServerKey);
-                        // Remove before Add so each chest GUID is kept once per server, because
-                        // the incoming object is a new instance that the HashSet would not treat
-                        // as a duplicate.
-                        ST.ServerStorageHash.RemoveWhere(x => x.StorageChestGUID == sto.StorageChestGUID);
-                        ST.ServerStorageHash.Add(sto);
+                        // Deep clones keep later client writes to the staged objects from changing the
+                        // master copy between merges.
+                        sMasterSettings.Profiles = ProtoBuf.Serializer.DeepClone<ProfileTrackingList>(tProfileTracking);
+                        sMasterSettings.GeneralSettings = ProtoBuf.Serializer.DeepClone<GenSettings>(tGeneralSettings);
 
-                        //Make sure inventory has updated storage.
-                        InventoryAccess.StorageUpdate(sto);
+                        // Each buffer is swapped for a new empty set before it is read; a client
+                        // store waits for the lock and then goes into the new set for the next tick,
+                        // so it is not cleared with this batch.
+                        HashSet<ServerStorageTracking> tStorageList = StorageBuffer;
+                        StorageBuffer = new HashSet<ServerStorageTracking>();
+
+                        HashSet<CharacterInventoryTracking> tCharInvList = InventoryBuffer;
+                        InventoryBuffer = new HashSet<CharacterInventoryTracking>();
+
+                        HashSet<CharacterSettings> tCharSettingsHash = tCharacterSettingsHash;
+                        tCharacterSettingsHash = new HashSet<CharacterSettings>();
+
+                        HashSet<CharacterStatsTracking> tStatList = tCharStatsList;
+                        tCharStatsList = new HashSet<CharacterStatsTracking>();
+
+                        foreach(ServerStorageTracking sto in tStorageList.ToList())
+                        {
+                            // A server that no request has added yet is added here, so its upload
+                            // is merged with the rest of the batch.
+                            ServerTracking ST = TrackedServer(sto.ServerKey);
+                            // Remove before Add so each chest GUID is kept once per server, because
+                            // the incoming object is a new instance that the HashSet would not treat
+                            // as a duplicate.
+                            ST.ServerStorageHash.RemoveWhere(x => x.StorageChestGUID == sto.StorageChestGUID);
+                            ST.ServerStorageHash.Add(sto);
+
+                            //Make sure inventory has updated storage.
+                            InventoryAccess.StorageUpdate(sto);
                         
-                        OperationsLog("Updated storage for " + sto.OwnerName);
-                    }
-
-                    // Clearing the swapped-out set empties only the batch just merged; the live
-                    // buffer is already a new instance.
-                    tStorageList.Clear();
-
-                    foreach(CharacterInventoryTracking cht in tCharInvList)
-                    {
-                        ServerTracking ST = sMasterSettings.GlobalTracking.ServerTrackingList.Find(x => x.ServerKey == cht.ServerKey);
-                        // Entries are replaced per CharacterKey so a fresh upload takes the place
-                        // of the old inventory and is not added next to it.
-                        ST.CharacterInventoryHash.RemoveWhere(x => x.CharacterKey == cht.CharacterKey);
-                        ST.CharacterInventoryHash.Add(cht);
-
-                        //Make sure inventory has updated character.
-                        InventoryAccess.CharacterUpdate(cht);
-                        OperationsLog("Update inventory for " + cht.CharacterKey);
-                    }
-
-                    tCharInvList.Clear();
-
-                    foreach (CharacterSettings cset in tCharSettingsHash)
-                    {
-                        try
-                        {
-                            // Character settings are keyed by CharacterKey over all servers, so
-                            // there is no server lookup here, unlike the other buffers.
-                            sMasterSettings.CharacterSettingsHash.RemoveWhere(x => x.CharacterKey == cset.CharacterKey);
-                            sMasterSettings.CharacterSettingsHash.Add(cset);
-                            OperationsLog("Updated character settings for " + cset.CharacterKey);
+                            OperationsLog("Updated storage for " + sto.OwnerName);
                         }
-                        catch (Exception ex)
+
+                        // Clearing the swapped-out set empties only the batch just merged; the live
+                        // buffer is already a new instance.
+                        tStorageList.Clear();
+
+                        foreach(CharacterInventoryTracking cht in tCharInvList)
                         {
-                            LogError(ex);
+                            ServerTracking ST = TrackedServer(cht.ServerKey);
+                            // Entries are replaced per CharacterKey so a fresh upload takes the place
+                            // of the old inventory and is not added next to it.
+                            ST.CharacterInventoryHash.RemoveWhere(x => x.CharacterKey == cht.CharacterKey);
+                            ST.CharacterInventoryHash.Add(cht);
+
+                            //Make sure inventory has updated character.
+                            InventoryAccess.CharacterUpdate(cht);
+                            OperationsLog("Update inventory for " + cht.CharacterKey);
                         }
+
+                        tCharInvList.Clear();
+
+                        foreach (CharacterSettings cset in tCharSettingsHash)
+                        {
+                            try
+                            {
+                                // Character settings are keyed by CharacterKey over all servers, so
+                                // there is no server lookup here, unlike the other buffers.
+                                sMasterSettings.CharacterSettingsHash.RemoveWhere(x => x.CharacterKey == cset.CharacterKey);
+                                sMasterSettings.CharacterSettingsHash.Add(cset);
+                                OperationsLog("Updated character settings for " + cset.CharacterKey);
+                            }
+                            catch (Exception ex)
+                            {
+                                LogError(ex);
+                            }
+                        }
+
+                        tCharSettingsHash.Clear();
+
+
+                        foreach (CharacterStatsTracking cstat in tStatList)
+                        {
+                            ServerTracking ST = TrackedServer(cstat.ServerKey);
+                            ST.CharacterTrackingHash.RemoveWhere(x => x.CharacterKey == cstat.CharacterKey);
+                            ST.CharacterTrackingHash.Add(cstat);
+                            OperationsLog("Updqated character stats for " + cstat.CharacterStats.Name + " on " + cstat.ServerKey);
+                        }
+
+                        tStatList.Clear();
+
+                        OperationsLog("Saved Settings.");
+                        // The flag is cleared only after the save, so if anything above throws, the
+                        // flag stays set and the next tick runs the merge again.
+                        SaveMasterSettingsFile();
+                        savesettings = false;
                     }
-
-                    tCharSettingsHash.Clear();
-
-
-                    foreach (CharacterStatsTracking cstat in tStatList)
-                    {
-                        ServerTracking ST = sMasterSettings.GlobalTracking.ServerTrackingList.Find(x => x.ServerKey == cstat.ServerKey);
-                        ST.CharacterTrackingHash.RemoveWhere(x => x.CharacterKey == cstat.CharacterKey);
-                        ST.CharacterTrackingHash.Add(cstat);
-                        OperationsLog("Updqated character stats for " + cstat.CharacterStats.Name + " on " + cstat.ServerKey);
-                    }
-
-                    tStatList.Clear();
-
-                    OperationsLog("Saved Settings.");
-                    // The flag is cleared only after the save, so if anything above throws, the
-                    // flag stays set and the next tick runs the merge again.
-                    SaveMasterSettingsFile();
-                    savesettings = false;
                 }
             }
             catch (Exception ex)
             {
                 LogError(ex);
             }
+        }
+
+        /// <summary>
+        /// The server's tracking entry; a server not yet tracked is added, as the requests add it.
+        /// </summary>
+        private static ServerTracking TrackedServer(string ServerKey)
+        {
+            ServerTracking ST = sMasterSettings.GlobalTracking.ServerTrackingList.Find(x => x.ServerKey == ServerKey);
+            if (ST == null)
+            {
+                ST = new ServerTracking(ServerKey);
+                sMasterSettings.GlobalTracking.ServerTrackingList.Add(ST);
+                OperationsLog("Added Server Inventory for " + ServerKey);
+            }
+            return ST;
         }
 
 
@@ -613,6 +635,10 @@ namespace GearLocker
         private static GenSettings tGeneralSettings = new GenSettings();
 
         private static bool savesettings = false;
+
+        // Client calls on pipe threads, the timer's merge and an import all read and change the
+        // staging buffers, the settings and the search index, so each holds this lock meanwhile.
+        private static readonly object SettingsLock = new object();
 
         /// <summary>
         /// Per-server search index over every stored chest and character item. Stage rebuilds it
@@ -1081,31 +1107,34 @@ namespace GearLocker
 
                 // Settings are read from the merged master, so a client that stores settings and
                 // asks again before the timer runs gets the old copy.
-                CharacterSettings CharSettings = GearLockerMain.sMasterSettings.CharacterSettingsHash.Where(x => x.CharacterKey == CharacterKey).FirstOrDefault();
-
-                if (CharSettings == null)
+                lock (SettingsLock)
                 {
-                    // A new character gets default settings at once; they are staged and saved on
-                    // the next tick.
-                    CharSettings = new CharacterSettings(CharacterKey);
-                    GearLockerMain.tCharacterSettingsHash.Add(CharSettings);
-                    OperationsLog("Added Character Settings for " + CharSettings.CharacterKey);
-                    savesettings = true;
-                }
+                    CharacterSettings CharSettings = GearLockerMain.sMasterSettings.CharacterSettingsHash.Where(x => x.CharacterKey == CharacterKey).FirstOrDefault();
 
-                using (MemoryStream stream = new MemoryStream())
-                {
-                    try
+                    if (CharSettings == null)
                     {
-                        ProtoBuf.Serializer.PrepareSerializer <CharacterSettings>();
-                        ProtoBuf.Serializer.Serialize <CharacterSettings>(stream, CharSettings);
+                        // A new character gets default settings at once; they are staged and saved on
+                        // the next tick.
+                        CharSettings = new CharacterSettings(CharacterKey);
+                        GearLockerMain.tCharacterSettingsHash.Add(CharSettings);
+                        OperationsLog("Added Character Settings for " + CharSettings.CharacterKey);
+                        savesettings = true;
                     }
-                    catch (Exception ex)
-                    {
-                        LogError(ex);
-                    }
-                    return stream.ToArray();
 
+                    using (MemoryStream stream = new MemoryStream())
+                    {
+                        try
+                        {
+                            ProtoBuf.Serializer.PrepareSerializer <CharacterSettings>();
+                            ProtoBuf.Serializer.Serialize <CharacterSettings>(stream, CharSettings);
+                        }
+                        catch (Exception ex)
+                        {
+                            LogError(ex);
+                        }
+                        return stream.ToArray();
+
+                    }
                 }
 
             }
@@ -1114,41 +1143,44 @@ namespace GearLocker
             {
                 OperationsLog("Character Inventory Request for " + ServerKey + " received from " + CharacterKey);
 
-                ServerTracking ServerInventory = GearLockerMain.sMasterSettings.GlobalTracking.ServerTrackingList.Where(x => x.ServerKey == ServerKey).FirstOrDefault();
+                lock (SettingsLock)
+                {
+                    ServerTracking ServerInventory = GearLockerMain.sMasterSettings.GlobalTracking.ServerTrackingList.Where(x => x.ServerKey == ServerKey).FirstOrDefault();
 
-                if (ServerInventory == null)
-                {
-                    // A new server is added straight to sMasterSettings and not to a staging
-                    // buffer, so the timer's server lookups can find it.
-                    ServerInventory = new ServerTracking(ServerKey);
-                    GearLockerMain.sMasterSettings.GlobalTracking.ServerTrackingList.Add(ServerInventory);
-                    OperationsLog("Added Server Inventory for " + ServerInventory.ServerKey);
-                }
-
-                CharacterInventoryTracking character = ServerInventory.CharacterInventoryHash.Where(x => x.CharacterKey == CharacterKey).FirstOrDefault();
-                
-                if (character == null)
-                {
-                    // A new character inventory is only staged, not added to the server, until the
-                    // timer merges it.
-                    character = new CharacterInventoryTracking(ServerKey, CharacterKey);
-                    GearLockerMain.InventoryBuffer.Add(character);
-                    OperationsLog("Added Character Inventory for" + character.CharacterKey);
-                }
-                
-                using (MemoryStream stream = new MemoryStream())
-                {
-                    try
+                    if (ServerInventory == null)
                     {
-                        ProtoBuf.Serializer.PrepareSerializer <CharacterInventoryTracking>();
-                        ProtoBuf.Serializer.Serialize<CharacterInventoryTracking>(stream, character);
+                        // A new server is added straight to sMasterSettings and not to a staging
+                        // buffer, so the timer's server lookups can find it.
+                        ServerInventory = new ServerTracking(ServerKey);
+                        GearLockerMain.sMasterSettings.GlobalTracking.ServerTrackingList.Add(ServerInventory);
+                        OperationsLog("Added Server Inventory for " + ServerInventory.ServerKey);
                     }
-                    catch (Exception ex)
-                    {
-                        LogError(ex);
-                    }
-                    return stream.ToArray();
 
+                    CharacterInventoryTracking character = ServerInventory.CharacterInventoryHash.Where(x => x.CharacterKey == CharacterKey).FirstOrDefault();
+                
+                    if (character == null)
+                    {
+                        // A new character inventory is only staged, not added to the server, until the
+                        // timer merges it.
+                        character = new CharacterInventoryTracking(ServerKey, CharacterKey);
+                        GearLockerMain.InventoryBuffer.Add(character);
+                        OperationsLog("Added Character Inventory for" + character.CharacterKey);
+                    }
+                
+                    using (MemoryStream stream = new MemoryStream())
+                    {
+                        try
+                        {
+                            ProtoBuf.Serializer.PrepareSerializer <CharacterInventoryTracking>();
+                            ProtoBuf.Serializer.Serialize<CharacterInventoryTracking>(stream, character);
+                        }
+                        catch (Exception ex)
+                        {
+                            LogError(ex);
+                        }
+                        return stream.ToArray();
+
+                    }
                 }
 
             }
@@ -1157,55 +1189,61 @@ namespace GearLocker
             {
                 OperationsLog("Storge request for " + ChestId + " on " + ServerKey + "received.");
 
-                ServerTracking ServerInventory = GearLockerMain.sMasterSettings.GlobalTracking.ServerTrackingList.Where(x => x.ServerKey == ServerKey).FirstOrDefault();
-                if (ServerInventory == null)
+                lock (SettingsLock)
                 {
-                    ServerInventory = new ServerTracking(ServerKey);
-                    GearLockerMain.sMasterSettings.GlobalTracking.ServerTrackingList.Add(ServerInventory);
-                    OperationsLog("Added Server Inventory for " + ServerInventory.ServerKey);
-                }
-                
-                ServerStorageTracking Storage = ServerInventory.ServerStorageHash.Where(x => x.StorageChestGUID == ChestId).FirstOrDefault();
-                
-                if (Storage == null)
-                {
-                    // New chests are staged the same way as new character inventories.
-                    Storage = new ServerStorageTracking(ServerKey, ChestId);
-                    GearLockerMain.StorageBuffer.Add(Storage);
-                    OperationsLog("Added storage for " + ChestId);
-                }
-                
-                using (MemoryStream stream = new MemoryStream())
-                {
-                    try
+                    ServerTracking ServerInventory = GearLockerMain.sMasterSettings.GlobalTracking.ServerTrackingList.Where(x => x.ServerKey == ServerKey).FirstOrDefault();
+                    if (ServerInventory == null)
                     {
-                        ProtoBuf.Serializer.PrepareSerializer <ServerStorageTracking>();
-                        ProtoBuf.Serializer.Serialize <ServerStorageTracking>(stream, Storage);
+                        ServerInventory = new ServerTracking(ServerKey);
+                        GearLockerMain.sMasterSettings.GlobalTracking.ServerTrackingList.Add(ServerInventory);
+                        OperationsLog("Added Server Inventory for " + ServerInventory.ServerKey);
                     }
-                    catch (Exception ex)
+                
+                    ServerStorageTracking Storage = ServerInventory.ServerStorageHash.Where(x => x.StorageChestGUID == ChestId).FirstOrDefault();
+                
+                    if (Storage == null)
                     {
-                        LogError(ex);
+                        // New chests are staged the same way as new character inventories.
+                        Storage = new ServerStorageTracking(ServerKey, ChestId);
+                        GearLockerMain.StorageBuffer.Add(Storage);
+                        OperationsLog("Added storage for " + ChestId);
                     }
-                    return stream.ToArray();
+                
+                    using (MemoryStream stream = new MemoryStream())
+                    {
+                        try
+                        {
+                            ProtoBuf.Serializer.PrepareSerializer <ServerStorageTracking>();
+                            ProtoBuf.Serializer.Serialize <ServerStorageTracking>(stream, Storage);
+                        }
+                        catch (Exception ex)
+                        {
+                            LogError(ex);
+                        }
+                        return stream.ToArray();
+                    }
                 }
             }
 
             public byte[] RequestInventory(InventoryRequest IRequest)
             {
-                HashSet<InventoryObject> ReturnInventory = GearLockerMain.InventoryAccess.GetInventory(IRequest);
-
-                using (MemoryStream stream = new MemoryStream())
+                lock (SettingsLock)
                 {
-                    try
+                    HashSet<InventoryObject> ReturnInventory = GearLockerMain.InventoryAccess.GetInventory(IRequest);
+
+                    using (MemoryStream stream = new MemoryStream())
                     {
-                        ProtoBuf.Serializer.PrepareSerializer <HashSet <InventoryObject>>();
-                        ProtoBuf.Serializer.Serialize <HashSet<InventoryObject>>(stream, ReturnInventory);
+                        try
+                        {
+                            ProtoBuf.Serializer.PrepareSerializer <HashSet <InventoryObject>>();
+                            ProtoBuf.Serializer.Serialize <HashSet<InventoryObject>>(stream, ReturnInventory);
+                        }
+                        catch (Exception ex)
+                        {
+                            LogError(ex);
+                        }
+                        return stream.ToArray();
                     }
-                    catch (Exception ex)
-                    {
-                        LogError(ex);
-                    }
-                    return stream.ToArray();
                 }
             }
 
@@ -1215,11 +1253,14 @@ namespace GearLocker
 
                 // Names come only from inventories already merged; characters still in
                 // InventoryBuffer are left out.
-                ServerTracking ServerInventory = GearLockerMain.sMasterSettings.GlobalTracking.ServerTrackingList.Where(x => x.ServerKey == ServerKey).FirstOrDefault();
-
-                if (ServerInventory != null)
+                lock (SettingsLock)
                 {
-                    CharacterNames.UnionWith(ServerInventory.CharacterInventoryHash.Select(x => x.CharacterName));
+                    ServerTracking ServerInventory = GearLockerMain.sMasterSettings.GlobalTracking.ServerTrackingList.Where(x => x.ServerKey == ServerKey).FirstOrDefault();
+
+                    if (ServerInventory != null)
+                    {
+                        CharacterNames.UnionWith(ServerInventory.CharacterInventoryHash.Select(x => x.CharacterName));
+                    }
                 }
                 
                 using (MemoryStream stream = new MemoryStream())
@@ -1249,8 +1290,11 @@ namespace GearLocker
 
                         // The whole general settings object is replaced; the last client to store
                         // wins.
-                        GearLockerMain.tGeneralSettings = GSettings;
-                        savesettings = true;
+                        lock (SettingsLock)
+                        {
+                            GearLockerMain.tGeneralSettings = GSettings;
+                            savesettings = true;
+                        }
                     }
                 }
                 catch (Exception ex)
@@ -1271,8 +1315,11 @@ namespace GearLocker
 
                         ProfileTrackingList SList = ProtoBuf.Serializer.Deserialize<ProfileTrackingList>(Stream);
 
-                        GearLockerMain.tProfileTracking = SList;
-                        savesettings = true;
+                        lock (SettingsLock)
+                        {
+                            GearLockerMain.tProfileTracking = SList;
+                            savesettings = true;
+                        }
                     }
                 }
                 catch (Exception ex)
@@ -1291,9 +1338,12 @@ namespace GearLocker
                         CharacterSettings chSettings = ProtoBuf.Serializer.Deserialize <CharacterSettings>(Stream);
 
                         // Only the newest upload per CharacterKey is kept until the next tick.
-                        GearLockerMain.tCharacterSettingsHash.RemoveWhere(x => x.CharacterKey == chSettings.CharacterKey);
-                        GearLockerMain.tCharacterSettingsHash.Add(chSettings);
-                        savesettings = true;
+                        lock (SettingsLock)
+                        {
+                            GearLockerMain.tCharacterSettingsHash.RemoveWhere(x => x.CharacterKey == chSettings.CharacterKey);
+                            GearLockerMain.tCharacterSettingsHash.Add(chSettings);
+                            savesettings = true;
+                        }
                     }
                 }
                 catch (Exception ex)
@@ -1311,9 +1361,12 @@ namespace GearLocker
                         ProtoBuf.Serializer.PrepareSerializer <CharacterInventoryTracking>();
                         CharacterInventoryTracking cInventory = ProtoBuf.Serializer.Deserialize <CharacterInventoryTracking>(Stream);
 
-                        GearLockerMain.InventoryBuffer.RemoveWhere(x => x.CharacterKey == cInventory.CharacterKey);
-                        GearLockerMain.InventoryBuffer.Add(cInventory);
-                        savesettings = true;
+                        lock (SettingsLock)
+                        {
+                            GearLockerMain.InventoryBuffer.RemoveWhere(x => x.CharacterKey == cInventory.CharacterKey);
+                            GearLockerMain.InventoryBuffer.Add(cInventory);
+                            savesettings = true;
+                        }
                     }
                 }
                 catch (Exception ex)
@@ -1332,9 +1385,12 @@ namespace GearLocker
                         ServerStorageTracking cStorage = ProtoBuf.Serializer.Deserialize <ServerStorageTracking>(Stream);
 
                         // Staged chests are deduplicated by GUID alone, across servers.
-                        GearLockerMain.StorageBuffer.RemoveWhere(x => x.StorageChestGUID == cStorage.StorageChestGUID);
-                        GearLockerMain.StorageBuffer.Add(cStorage);
-                        savesettings = true;
+                        lock (SettingsLock)
+                        {
+                            GearLockerMain.StorageBuffer.RemoveWhere(x => x.StorageChestGUID == cStorage.StorageChestGUID);
+                            GearLockerMain.StorageBuffer.Add(cStorage);
+                            savesettings = true;
+                        }
                     }
                 }
                 catch (Exception ex)
@@ -1352,9 +1408,12 @@ namespace GearLocker
                         ProtoBuf.Serializer.PrepareSerializer <CharacterStatsTracking>();
                         CharacterStatsTracking cst = ProtoBuf.Serializer.Deserialize <CharacterStatsTracking>(Stream);
 
-                        GearLockerMain.tCharStatsList.RemoveWhere(x => x.CharacterKey == cst.CharacterKey);
-                        GearLockerMain.tCharStatsList.Add(cst);
-                        savesettings = true;
+                        lock (SettingsLock)
+                        {
+                            GearLockerMain.tCharStatsList.RemoveWhere(x => x.CharacterKey == cst.CharacterKey);
+                            GearLockerMain.tCharStatsList.Add(cst);
+                            savesettings = true;
+                        }
                     }
                 }
                 catch (Exception ex)
@@ -1367,20 +1426,23 @@ namespace GearLocker
             {
                 // ST is null for an unknown server; the exception on it is logged and an empty
                 // byte array goes back to the client.
-                ServerTracking ST = GearLockerMain.sMasterSettings.GlobalTracking.ServerTrackingList.Where(x => x.ServerKey == ServerKey).FirstOrDefault();
-
-                using (MemoryStream stream = new MemoryStream())
+                lock (SettingsLock)
                 {
-                    try
+                    ServerTracking ST = GearLockerMain.sMasterSettings.GlobalTracking.ServerTrackingList.Where(x => x.ServerKey == ServerKey).FirstOrDefault();
+
+                    using (MemoryStream stream = new MemoryStream())
                     {
-                        ProtoBuf.Serializer.PrepareSerializer <HashSet<CharacterStatsTracking>>();
-                        ProtoBuf.Serializer.Serialize <HashSet<CharacterStatsTracking>>(stream, ST.CharacterTrackingHash);
+                        try
+                        {
+                            ProtoBuf.Serializer.PrepareSerializer <HashSet<CharacterStatsTracking>>();
+                            ProtoBuf.Serializer.Serialize <HashSet<CharacterStatsTracking>>(stream, ST.CharacterTrackingHash);
+                        }
+                        catch (Exception ex)
+                        {
+                            LogError(ex);
+                        }
+                        return stream.ToArray();
                     }
-                    catch (Exception ex)
-                    {
-                        LogError(ex);
-                    }
-                    return stream.ToArray();
                 }
             }
 
@@ -1388,48 +1450,51 @@ namespace GearLocker
             {
                 try
                 {
-                    bool HasFoundCharacter = false;
-                    // The key is formed as Server_Character, so a server "A" and character "B"
-                    // give "A_B"; chest entries are matched by ChestKey against this same string.
-                    string CharacterKey = Server + "_" + Character;
-
-                    GearLockerMain.StorageBuffer.RemoveWhere(x => x.ChestKey == CharacterKey);
-                    GearLockerMain.InventoryBuffer.RemoveWhere(x => x.CharacterKey == CharacterKey);
-
-                    GearLockerMain.tCharacterSettingsHash.RemoveWhere(x => x.CharacterKey == CharacterKey);
-
-                    GearLockerMain.tCharStatsList.RemoveWhere(x => x.CharacterKey == CharacterKey);
-
-                    // True is returned only when saved data was removed; clearing staged data
-                    // alone returns false.
-                    if (GearLockerMain.sMasterSettings.CharacterSettingsHash.RemoveWhere(x => x.CharacterKey == CharacterKey) > 0)
+                    lock (SettingsLock)
                     {
-                        HasFoundCharacter = true;
+                        bool HasFoundCharacter = false;
+                        // The key is formed as Server_Character, so a server "A" and character "B"
+                        // give "A_B"; chest entries are matched by ChestKey against this same string.
+                        string CharacterKey = Server + "_" + Character;
+
+                        GearLockerMain.StorageBuffer.RemoveWhere(x => x.ChestKey == CharacterKey);
+                        GearLockerMain.InventoryBuffer.RemoveWhere(x => x.CharacterKey == CharacterKey);
+
+                        GearLockerMain.tCharacterSettingsHash.RemoveWhere(x => x.CharacterKey == CharacterKey);
+
+                        GearLockerMain.tCharStatsList.RemoveWhere(x => x.CharacterKey == CharacterKey);
+
+                        // True is returned only when saved data was removed; clearing staged data
+                        // alone returns false.
+                        if (GearLockerMain.sMasterSettings.CharacterSettingsHash.RemoveWhere(x => x.CharacterKey == CharacterKey) > 0)
+                        {
+                            HasFoundCharacter = true;
+                        }
+
+                        ServerTracking ST = GearLockerMain.sMasterSettings.GlobalTracking.ServerTrackingList.Where(x => x.ServerKey == Server).FirstOrDefault();
+
+                        if (ST != null)
+                        {
+                            if (ST.CharacterInventoryHash.RemoveWhere(x => x.CharacterKey == CharacterKey) > 0)
+                            {
+                                HasFoundCharacter = true;
+                            }
+                            if (ST.CharacterTrackingHash.RemoveWhere(x => x.CharacterKey == CharacterKey) > 0)
+                            {
+                                HasFoundCharacter = true;
+                            }
+                            if (ST.ServerStorageHash.RemoveWhere(x => x.ChestKey == CharacterKey) > 0)
+                            {
+                                HasFoundCharacter = true;
+                            }
+                        }
+
+                        // The whole index is rebuilt so the removed character's items drop out of
+                        // every search.
+                        GearLockerMain.InventoryAccess.Stage();
+
+                        return HasFoundCharacter;
                     }
-
-                    ServerTracking ST = GearLockerMain.sMasterSettings.GlobalTracking.ServerTrackingList.Where(x => x.ServerKey == Server).FirstOrDefault();
-
-                    if (ST != null)
-                    {
-                        if (ST.CharacterInventoryHash.RemoveWhere(x => x.CharacterKey == CharacterKey) > 0)
-                        {
-                            HasFoundCharacter = true;
-                        }
-                        if (ST.CharacterTrackingHash.RemoveWhere(x => x.CharacterKey == CharacterKey) > 0)
-                        {
-                            HasFoundCharacter = true;
-                        }
-                        if (ST.ServerStorageHash.RemoveWhere(x => x.ChestKey == CharacterKey) > 0)
-                        {
-                            HasFoundCharacter = true;
-                        }
-                    }
-
-                    // The whole index is rebuilt so the removed character's items drop out of
-                    // every search.
-                    GearLockerMain.InventoryAccess.Stage();
-
-                    return HasFoundCharacter;
                 }
                 catch (Exception ex)
                 {
