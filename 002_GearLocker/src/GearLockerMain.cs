@@ -527,7 +527,8 @@ namespace GearLocker
         }
 
         /// <summary>
-        /// The server's tracking entry; a server not yet tracked is added, as the requests add it.
+        /// The server's tracking entry. A new server is added straight to sMasterSettings and not
+        /// to a staging buffer, so the timer's server lookups can find it.
         /// </summary>
         private static ServerTracking TrackedServer(string ServerKey)
         {
@@ -1145,16 +1146,7 @@ namespace GearLocker
 
                 lock (SettingsLock)
                 {
-                    ServerTracking ServerInventory = GearLockerMain.sMasterSettings.GlobalTracking.ServerTrackingList.Where(x => x.ServerKey == ServerKey).FirstOrDefault();
-
-                    if (ServerInventory == null)
-                    {
-                        // A new server is added straight to sMasterSettings and not to a staging
-                        // buffer, so the timer's server lookups can find it.
-                        ServerInventory = new ServerTracking(ServerKey);
-                        GearLockerMain.sMasterSettings.GlobalTracking.ServerTrackingList.Add(ServerInventory);
-                        OperationsLog("Added Server Inventory for " + ServerInventory.ServerKey);
-                    }
+                    ServerTracking ServerInventory = GearLockerMain.TrackedServer(ServerKey);
 
                     CharacterInventoryTracking character = ServerInventory.CharacterInventoryHash.Where(x => x.CharacterKey == CharacterKey).FirstOrDefault();
                 
@@ -1191,13 +1183,7 @@ namespace GearLocker
 
                 lock (SettingsLock)
                 {
-                    ServerTracking ServerInventory = GearLockerMain.sMasterSettings.GlobalTracking.ServerTrackingList.Where(x => x.ServerKey == ServerKey).FirstOrDefault();
-                    if (ServerInventory == null)
-                    {
-                        ServerInventory = new ServerTracking(ServerKey);
-                        GearLockerMain.sMasterSettings.GlobalTracking.ServerTrackingList.Add(ServerInventory);
-                        OperationsLog("Added Server Inventory for " + ServerInventory.ServerKey);
-                    }
+                    ServerTracking ServerInventory = GearLockerMain.TrackedServer(ServerKey);
                 
                     ServerStorageTracking Storage = ServerInventory.ServerStorageHash.Where(x => x.StorageChestGUID == ChestId).FirstOrDefault();
                 
