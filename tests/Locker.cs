@@ -28,6 +28,7 @@ namespace GearLocker.Tests
         public readonly GearLockerMain Main = new GearLockerMain();
         public readonly GearLockerMain.SendRecSettingsData Service = new GearLockerMain.SendRecSettingsData();
         public readonly string ErrorsAtStart;
+        public readonly string LogAtStart;
 
         public Locker()
         {
@@ -39,6 +40,7 @@ namespace GearLocker.Tests
             Directory.CreateDirectory(Gear);
             Main.ExecuteOnStartup();
             ErrorsAtStart = Errors();
+            LogAtStart = Log();
         }
 
         public static string Errors()

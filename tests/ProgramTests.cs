@@ -30,7 +30,7 @@ namespace GearLocker.Tests
         public void StartOnAnEmptyFolderCreatesSettingsAndOpensTheHost()
         {
             Assert.Equal(string.Empty, locker.ErrorsAtStart);
-            string log = Locker.Log();
+            string log = locker.LogAtStart;
             Assert.Contains("Created New Settings File.", log);
             Assert.Contains("LockerHost Opened.", log);
             Assert.NotEmpty(Locker.SavedSettings().Profiles.ProfileTracking);

@@ -168,23 +168,32 @@ namespace GearLocker.Tests
         }
 
         [Fact]
-        public void StoresFromSeveralClientsWhileTheTimerMergesAreAllSaved()
+        public void StoresFromSeveralClientsWhileTheTimerMergesAndTheMenuExportsAreAllSaved()
         {
             service.RequestCharacterInventory("BusySrv", "BusySrv_Bob");
             string errors = Locker.Errors();
-            Thread[] clients = Enumerable.Range(0, 4).Select(client => new Thread(() =>
+            // Each menu export runs on the UI thread through a round of client stores and merges.
+            foreach (System.Action export in new System.Action[] { locker.Main.ExportSettings, locker.Main.OutputInventory, locker.Main.OutputMagTools, locker.Main.OutputCSV, locker.Main.OutputCharacterSettings })
             {
-                for (int i = 0; i < 200; i++)
+                Thread[] clients = Enumerable.Range(0, 4).Select(client => new Thread(() =>
                 {
-                    CharacterStatsTracking stats = new CharacterStatsTracking { ServerKey = "BusySrv", CharacterKey = "BusySrv_" + client + "_" + i };
-                    stats.CharacterStats.Name = "Bob";
-                    service.StoreCharacterStats(Locker.Bytes(stats));
-                }
-            })).ToArray();
+                    for (int i = 0; i < 200; i++)
+                    {
+                        CharacterStatsTracking stats = new CharacterStatsTracking { ServerKey = "BusySrv", CharacterKey = "BusySrv_" + client + "_" + i };
+                        stats.CharacterStats.Name = "Bob";
+                        service.StoreCharacterStats(Locker.Bytes(stats));
+                        service.StoreCharacterSettings(Locker.Bytes(new CharacterSettings(stats.CharacterKey)));
+                    }
+                })).ToArray();
+                // A first call builds the XML serializer, so the calls below overlap the merges;
+                // each yields so that the clients get the lock between them.
+                export();
 
-            locker.Main.ThreadTimer.Change(0, 5);
-            foreach (Thread client in clients) client.Start();
-            foreach (Thread client in clients) client.Join();
+                locker.Main.ThreadTimer.Change(0, 5);
+                foreach (Thread client in clients) client.Start();
+                while (clients.Any(client => client.IsAlive)) { export(); Thread.Yield(); }
+                foreach (Thread client in clients) client.Join();
+            }
 
             locker.Merge();
             Assert.Equal(800, Saved("BusySrv").CharacterTrackingHash.Count);

@@ -85,7 +85,10 @@ namespace GearLocker
                 using (MemoryStream stream = new MemoryStream())
                 {
                     ProtoBuf.Serializer.PrepareSerializer <MasterSettings>();
-                    ProtoBuf.Serializer.Serialize<MasterSettings>(stream, sMasterSettings);
+                    lock (SettingsLock)
+                    {
+                        ProtoBuf.Serializer.Serialize<MasterSettings>(stream, sMasterSettings);
+                    }
                     // The stream is rewound to the start so Compress reads the serialized bytes
                     // from position 0 and not from the end.
                     stream.Position = 0;
@@ -553,22 +556,31 @@ namespace GearLocker
             using (XmlWriter outfile = XmlWriter.Create(FileToWriteTo, this.WriteXMLSettings))
             {
                 XmlSerializer serializer = new System.Xml.Serialization.XmlSerializer(typeof(GlobalTracking));
-                serializer.Serialize(outfile, sMasterSettings.GlobalTracking);
+                lock (SettingsLock)
+                {
+                    serializer.Serialize(outfile, sMasterSettings.GlobalTracking);
+                }
             }
         }
 
         public void OutputMagTools()
         {
-            MToolsExport MTE = new MToolsExport(ProtoBuf.Serializer.DeepClone<GlobalTracking>(sMasterSettings.GlobalTracking));
-            MTE.BuildFolder();
-            MTE.BuildServerFolders();
+            lock (SettingsLock)
+            {
+                MToolsExport MTE = new MToolsExport(ProtoBuf.Serializer.DeepClone<GlobalTracking>(sMasterSettings.GlobalTracking));
+                MTE.BuildFolder();
+                MTE.BuildServerFolders();
+            }
         }
 
         public void OutputCSV()
         {
-            CSVExport CSVE = new CSVExport(ProtoBuf.Serializer.DeepClone<GlobalTracking>(sMasterSettings.GlobalTracking));
-            CSVE.BuildFolder();
-            CSVE.BuildServerFolders();
+            lock (SettingsLock)
+            {
+                CSVExport CSVE = new CSVExport(ProtoBuf.Serializer.DeepClone<GlobalTracking>(sMasterSettings.GlobalTracking));
+                CSVE.BuildFolder();
+                CSVE.BuildServerFolders();
+            }
         }
 
         public void OutputGeneralSettings()
@@ -598,7 +610,10 @@ namespace GearLocker
                 using (XmlWriter outfile = XmlWriter.Create(FileToWriteTo, this.WriteXMLSettings))
                 {
                     XmlSerializer serializer = new System.Xml.Serialization.XmlSerializer(typeof(List<CharacterSettings>));
-                    serializer.Serialize(outfile, sMasterSettings.CharacterSettingsHash.OrderBy(x => x.CharacterKey).ToList());
+                    lock (SettingsLock)
+                    {
+                        serializer.Serialize(outfile, sMasterSettings.CharacterSettingsHash.OrderBy(x => x.CharacterKey).ToList());
+                    }
                 }
             }
             catch (Exception ex)
@@ -638,7 +653,8 @@ namespace GearLocker
         private static bool savesettings = false;
 
         // Client calls on pipe threads, the timer's merge and an import all read and change the
-        // staging buffers, the settings and the search index, so each holds this lock meanwhile.
+        // staging buffers, the settings and the search index, and the menu's exports read the
+        // settings, so each holds this lock meanwhile.
         private static readonly object SettingsLock = new object();
 
         /// <summary>
