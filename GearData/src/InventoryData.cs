@@ -143,8 +143,8 @@ namespace GearData
                 // and outline 128 gives 8. An unlisted outline falls through to 0.
                 if (_ao.ObjectClass == AetherEnums.AObjectClass.Misc)
                 {
-                    long bodypart = _ao.Values(AetherEnums.ALongValueKeys.IconOutline);
-                    switch(bodypart)
+                    long iconOutline = _ao.Values(AetherEnums.ALongValueKeys.IconOutline);
+                    switch(iconOutline)
                     {
                         case 1:
                             return 4;

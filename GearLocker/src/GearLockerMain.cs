@@ -345,28 +345,28 @@ namespace GearLocker
                 // Each embedded .proto resource seeds a part of the default settings; a missing
                 // resource makes the stream null, and the shared catch logs it and leaves the rest
                 // unfilled.
-                using (Stream Collects = this.GetType().Assembly.GetManifestResourceStream("FoundrySettings.proto"))
+                using (Stream resource = this.GetType().Assembly.GetManifestResourceStream("FoundrySettings.proto"))
                 {
                     ProtoBuf.Serializer.PrepareSerializer <FoundrySettings>();
-                    sMasterSettings.GeneralSettings.FoundrySettings = ProtoBuf.Serializer.Deserialize <FoundrySettings>(Collects);
+                    sMasterSettings.GeneralSettings.FoundrySettings = ProtoBuf.Serializer.Deserialize <FoundrySettings>(resource);
                 }
 
-                using (Stream Collects = this.GetType().Assembly.GetManifestResourceStream("CollectTasks.proto"))
+                using (Stream resource = this.GetType().Assembly.GetManifestResourceStream("CollectTasks.proto"))
                 {
                     ProtoBuf.Serializer.PrepareSerializer <CollectTask>();
-                    sMasterSettings.GeneralSettings.GearTaskerSettings.MasterCollectTaskHash = ProtoBuf.Serializer.Deserialize <HashSet<CollectTask>>(Collects);
+                    sMasterSettings.GeneralSettings.GearTaskerSettings.MasterCollectTaskHash = ProtoBuf.Serializer.Deserialize <HashSet<CollectTask>>(resource);
                 }
 
-                using (Stream Collects = this.GetType().Assembly.GetManifestResourceStream("KillTasks.proto"))
+                using (Stream resource = this.GetType().Assembly.GetManifestResourceStream("KillTasks.proto"))
                 {
                     ProtoBuf.Serializer.PrepareSerializer <KillTask>();
-                    sMasterSettings.GeneralSettings.GearTaskerSettings.MasterKillTaskHash = ProtoBuf.Serializer.Deserialize <HashSet<KillTask>>(Collects);
+                    sMasterSettings.GeneralSettings.GearTaskerSettings.MasterKillTaskHash = ProtoBuf.Serializer.Deserialize <HashSet<KillTask>>(resource);
                 }
 
-                using (Stream Collects = this.GetType().Assembly.GetManifestResourceStream("SearchLists.proto"))
+                using (Stream resource = this.GetType().Assembly.GetManifestResourceStream("SearchLists.proto"))
                 {
                     ProtoBuf.Serializer.PrepareSerializer <SearchListHolder>();
-                    sMasterSettings.SearchListHolder = ProtoBuf.Serializer.Deserialize <SearchListHolder>(Collects);
+                    sMasterSettings.SearchListHolder = ProtoBuf.Serializer.Deserialize <SearchListHolder>(resource);
                 }
             }
             catch(Exception ex)
@@ -717,16 +717,16 @@ namespace GearLocker
                 {
                     //build unique spells
 
-                    List<int> SpellApplicator = WorkServer._SpellIdDictionary.Keys.Intersect(IRequest.BySpellId).ToList();
+                    List<int> MatchingSpellIds = WorkServer._SpellIdDictionary.Keys.Intersect(IRequest.BySpellId).ToList();
 
-                    if (SpellApplicator.Count == 0)
+                    if (MatchingSpellIds.Count == 0)
                     {
                         return new HashSet<InventoryObject>();
                     }
                     else
                     {
                         HashSet<InventoryObject> InvObj = new HashSet<InventoryObject>();
-                        foreach(int SpellId in SpellApplicator)
+                        foreach(int SpellId in MatchingSpellIds)
                         {
                             InvObj.UnionWith(WorkServer._SpellIdDictionary[SpellId]);
                         }
@@ -743,9 +743,9 @@ namespace GearLocker
                 // With no filter set, the union of all holders is every indexed item on the
                 // server.
                 HashSet<InventoryObject> Results = new HashSet<InventoryObject>();
-                foreach(KeyValuePair<string, HashSet<InventoryObject>> blah in WorkServer._HolderDictionary)
+                foreach(KeyValuePair<string, HashSet<InventoryObject>> holder in WorkServer._HolderDictionary)
                 {
-                        Results.UnionWith(blah.Value);
+                        Results.UnionWith(holder.Value);
                 }
                 
                 return Results;
@@ -1510,7 +1510,7 @@ namespace GearLocker
         //==================================================================
         //  Extra Methods
         //==================================================================
-        public static void OperationsLog(string nput)
+        public static void OperationsLog(string message)
         {
             try
             {
@@ -1524,7 +1524,7 @@ namespace GearLocker
 
                 using (StreamWriter sw = new StreamWriter(GearDir + "\\GearLocker.log", true))
                 {
-                    sw.WriteLine(DateTime.Now.ToString() + " " + nput);
+                    sw.WriteLine(DateTime.Now.ToString() + " " + message);
                     sw.Close();
                 }
             }

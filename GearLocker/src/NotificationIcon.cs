@@ -72,8 +72,8 @@ namespace GearLocker {
             if (args.Name.Substring(0, args.Name.IndexOf(",")) == "Decal.Adapter")
             {
                 // Decal.Adapter is loaded from the folder in Decal's AgentPath registry value.
-                string aetherPath = (string)Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Decal\Agent", "AgentPath", null);
-                strTempAssmbPath = aetherPath + args.Name.Substring(0, args.Name.IndexOf(",")) + ".dll";
+                string agentPath = (string)Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Decal\Agent", "AgentPath", null);
+                strTempAssmbPath = agentPath + args.Name.Substring(0, args.Name.IndexOf(",")) + ".dll";
                 GearLockerMain.OperationsLog("Decal.Adapter assembly bound.");
                 return System.Reflection.Assembly.LoadFrom(strTempAssmbPath);
             }
