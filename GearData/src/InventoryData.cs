@@ -254,7 +254,7 @@ namespace GearData
         public int ElementalDamageBonus { get { return (int)_ao.Values(AetherEnums.ALongValueKeys.ElementalDmgBonus); } }
 
         [ProtoIgnore]
-        public double DamageBonus { get { return (double)_ao.Values(AetherEnums.ADoubleValueKeys.DamageBonus); } }
+        public double DamageBonus { get { return _ao.Values(AetherEnums.ADoubleValueKeys.DamageBonus); } }
 
         [ProtoIgnore]
         public double ElementalDamageVsMonsters { get { return _ao.Values(AetherEnums.ADoubleValueKeys.ElementalDamageVersusMonsters); } }
@@ -278,7 +278,7 @@ namespace GearData
         public int MaxDamage { get { return (int)_ao.Values(AetherEnums.ALongValueKeys.MaxDamage); } }
 
         [ProtoIgnore]
-        public double Variance { get { return (double)_ao.Values(AetherEnums.ADoubleValueKeys.Variance); } }
+        public double Variance { get { return _ao.Values(AetherEnums.ADoubleValueKeys.Variance); } }
 
         [ProtoIgnore]
         public int EquipSkill { get { return (int)_ao.Values(AetherEnums.ALongValueKeys.EquipSkill); } }
